@@ -31,7 +31,7 @@ namespace DrateVio {
                 long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 string hw = Huella();
                 string mac = HashMac();
-                string version = Programa.Version;
+                string version = Programa.VERSION;
                 string sig;
                 // The signature covers only ts|hw|mac|version, so any other fields in the body are
                 // not part of what it authenticates.
@@ -71,7 +71,7 @@ namespace DrateVio {
                 long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 string hw = Huella();
                 string mac = HashMac();
-                string version = Programa.Version;
+                string version = Programa.VERSION;
                 string sig;
                 using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(CLAVE)))
                     sig = Hex(h.ComputeHash(Encoding.UTF8.GetBytes(ts + "|" + hw + "|" + mac + "|" + version)));
@@ -112,7 +112,7 @@ namespace DrateVio {
             long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             string hw = Huella();
             string mac = HashMac();
-            string version = Programa.Version;
+            string version = Programa.VERSION;
             string sig;
             using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(CLAVE)))
                 sig = Hex(h.ComputeHash(Encoding.UTF8.GetBytes(ts + "|" + hw + "|" + mac + "|" + version)));
@@ -232,7 +232,7 @@ namespace DrateVio {
                 long ts = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 string hw = Huella();
                 string mac = HashMac();
-                string version = Programa.Version;
+                string version = Programa.VERSION;
                 string sig;
                 using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(CLAVE)))
                     sig = Hex(h.ComputeHash(Encoding.UTF8.GetBytes(ts + "|" + hw + "|" + mac + "|" + version)));
@@ -321,7 +321,7 @@ namespace DrateVio {
                     // HTTP/1.0 makes the server close the connection after the reply, which is
                     // what lets ReadToEnd below finish. Content-Length counts UTF-8 bytes, not
                     // characters.
-                    string req = "POST " + ruta + " HTTP/1.0\r\nHost: " + HOST + "\r\nUser-Agent: DrateVioLauncher/" + Programa.Version + "\r\nContent-Type: application/json\r\nAccept: application/json\r\nContent-Length: " + cuerpo.Length + "\r\n\r\n";
+                    string req = "POST " + ruta + " HTTP/1.0\r\nHost: " + HOST + "\r\nUser-Agent: DrateVioLauncher/" + Programa.VERSION + "\r\nContent-Type: application/json\r\nAccept: application/json\r\nContent-Length: " + cuerpo.Length + "\r\n\r\n";
                     byte[] cab = Encoding.ASCII.GetBytes(req);
                     ssl.Write(cab, 0, cab.Length);
                     ssl.Write(cuerpo, 0, cuerpo.Length);

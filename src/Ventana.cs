@@ -1,0 +1,369 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace DrateVio
+{
+    // La ventana principal: muestra lo que hace el motor, el boton de jugar, las
+    // novedades, el escaparate y el estado del servidor.
+    internal class Ventana : Form
+    {
+        private readonly Motor motor = new Motor();
+        private readonly Timer reloj = new Timer { Interval = 250 };
+        private readonly Label titulo = new Label(), detalle = new Label(), estado = new Label();
+        private readonly ProgressBar barra = new ProgressBar();
+        private readonly Button principal = new Button { Name = "principal" };
+        private readonly Button carpeta = new Button { Text = "Choose folder…" };
+        private readonly Button revisar = new Button { Text = "Check all files" };
+        private readonly TextBox noticias = new TextBox();
+        private readonly Panel escaparate = new Panel();
+        private readonly Label escEtiqueta = new Label(), escTitulo = new Label(), escTexto = new Label();
+        private readonly PictureBox escImagen = new PictureBox();
+
+        // La ultima corrida: con que bandera de instalar, y si seguia en marcha en el tick anterior.
+        private bool instalar;
+        private bool corria;
+        private bool jugando;
+        private Manifiesto mostrado;
+        private string claveEscaparate;
+        private string urlEscaparate;
+        private DateTime proximoEstado = DateTime.MinValue;
+
+        public Ventana()
+        {
+            Text = "DrateVio " + Programa.VERSION;
+            ClientSize = new Size(900, 560);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = Color.FromArgb(24, 24, 30);
+            ForeColor = Color.White;
+            BackgroundImageLayout = ImageLayout.Stretch;
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+
+            Poner(titulo, 20, 380, 560, 30, new Font(Font.FontFamily, 14f, FontStyle.Bold));
+            Poner(detalle, 20, 412, 560, 40, null);
+            Poner(estado, 600, 20, 280, 90, null);
+            barra.SetBounds(20, 460, 560, 22);
+            barra.Maximum = 1000;
+            principal.SetBounds(600, 440, 280, 60);
+            principal.Font = new Font(Font.FontFamily, 14f, FontStyle.Bold);
+            principal.Click += delegate { Principal(); };
+            carpeta.SetBounds(600, 510, 135, 30);
+            carpeta.Click += delegate { ElegirCarpeta(); };
+            revisar.SetBounds(745, 510, 135, 30);
+            revisar.Click += delegate { Correr(true, false); };
+            noticias.SetBounds(20, 20, 560, 340);
+            noticias.Multiline = true;
+            noticias.ReadOnly = true;
+            noticias.ScrollBars = ScrollBars.Vertical;
+            noticias.BackColor = Color.FromArgb(36, 36, 44);
+            noticias.ForeColor = Color.White;
+
+            escaparate.SetBounds(600, 120, 280, 300);
+            escaparate.Visible = false;
+            escaparate.Cursor = Cursors.Hand;
+            escEtiqueta.SetBounds(0, 0, 280, 18);
+            escTitulo.SetBounds(0, 20, 280, 24);
+            escTitulo.Font = new Font(Font.FontFamily, 11f, FontStyle.Bold);
+            escImagen.SetBounds(0, 48, 280, 160);
+            escImagen.SizeMode = PictureBoxSizeMode.Zoom;
+            escTexto.SetBounds(0, 212, 280, 88);
+            foreach (Control c in new Control[] { escEtiqueta, escTitulo, escImagen, escTexto })
+            {
+                c.Click += delegate { if (urlEscaparate != null) Abrir(urlEscaparate); };
+                escaparate.Controls.Add(c);
+            }
+            Controls.AddRange(new Control[] { titulo, detalle, estado, barra, principal, carpeta, revisar, noticias, escaparate });
+
+            // La carpeta del juego: la de la linea de ordenes, la guardada o la del propio launcher.
+            motor.Carpeta = Programa.ValorArg("--carpeta") ?? Ajustes.Leer("carpeta")
+                ?? Path.GetDirectoryName(Application.ExecutablePath);
+            reloj.Tick += delegate { Tick(); };
+            Shown += delegate { Correr(false, Programa.TieneArg("--instalar")); reloj.Start(); Tick(); };
+            FormClosed += delegate { reloj.Stop(); };
+        }
+
+        private void Poner(Label l, int x, int y, int w, int h, Font f)
+        {
+            l.SetBounds(x, y, w, h);
+            l.BackColor = Color.Transparent;
+            if (f != null) l.Font = f;
+        }
+
+        private void Correr(bool revisarTodo, bool instalar)
+        {
+            if (motor.Ocupado) return;
+            this.instalar = instalar;
+            motor.Arrancar(revisarTodo, instalar);
+        }
+
+        private void Tick()
+        {
+            string e, d;
+            motor.Leer(out e, out d);
+            Fase f = motor.Fase;
+            bool ocupado = motor.Ocupado;
+            titulo.Text = e;
+
+            int tarea = 0;
+            double valor = 0;
+            if (f == Fase.Descargando)
+            {
+                long hecho = System.Threading.Interlocked.Read(ref motor.HechoBytes), total = motor.TotalBytes;
+                long vel = motor.Velocidad();
+                valor = total > 0 ? (double)hecho / total : 0;
+                d = Formato.Bytes(hecho) + " of " + Formato.Bytes(total) + " · " + Formato.Bytes(vel) + "/s"
+                    + (vel > 0 ? " · " + Formato.Tiempo((total - hecho) / vel) : "");
+                tarea = motor.Pausado ? 8 : 2;
+            }
+            else if (f == Fase.Revisando)
+            {
+                valor = motor.TotalArch > 0 ? (double)motor.HechoArch / motor.TotalArch : 0;
+                tarea = 2;
+            }
+            else if (f == Fase.Iniciando) tarea = 1;
+            else if (f == Fase.Error) tarea = 4;
+            if (!jugando) detalle.Text = d;
+            barra.Value = (int)(Math.Max(0, Math.Min(1, valor)) * 1000);
+            BarraTareas.Poner(Handle, tarea, valor);
+
+            if (corria && !ocupado && f == Fase.Listo) BarraTareas.Parpadear(Handle);
+            corria = ocupado;
+            // Otro proceso del launcher sigue el trabajo: este se cierra.
+            if (f == Fase.Reiniciando && !ocupado) { Close(); return; }
+            if (!ocupado && motor.ReintentoEn.HasValue && DateTime.UtcNow >= motor.ReintentoEn.Value)
+                Correr(false, instalar);
+
+            Botones(f, ocupado);
+            if (motor.Man != null && motor.Man != mostrado)
+            {
+                mostrado = motor.Man;
+                noticias.Text = Noticias(mostrado);
+                if (mostrado.Escaparate != null && mostrado.Escaparate.Clave != claveEscaparate)
+                {
+                    claveEscaparate = mostrado.Escaparate.Clave;
+                    CargarEscaparate(mostrado.Escaparate);
+                }
+            }
+            if (DateTime.UtcNow >= proximoEstado)
+            {
+                proximoEstado = DateTime.UtcNow.AddMinutes(1);
+                EnFondo(LeerEstado, r => estado.Text = Estado(r));
+            }
+        }
+
+        private void Botones(Fase f, bool ocupado)
+        {
+            switch (f)
+            {
+                case Fase.Descargando: principal.Text = motor.Pausado ? "Resume" : "Pause"; break;
+                case Fase.Listo: case Fase.SinConexion: principal.Text = "Play"; break;
+                case Fase.SinCliente: principal.Text = "Install"; break;
+                case Fase.Error: principal.Text = "Retry"; break;
+                default: principal.Text = "Please wait"; break;
+            }
+            principal.Enabled = !jugando && (f == Fase.Descargando || (!ocupado && principal.Text != "Please wait"));
+            carpeta.Enabled = revisar.Enabled = !ocupado && !jugando;
+        }
+
+        private void Principal()
+        {
+            switch (motor.Fase)
+            {
+                case Fase.Descargando: motor.Pausado = !motor.Pausado; break;
+                case Fase.Listo: case Fase.SinConexion: Jugar(); break;
+                case Fase.SinCliente: Correr(false, true); break;
+                case Fase.Error: Correr(false, instalar); break;
+            }
+        }
+
+        private void ElegirCarpeta()
+        {
+            using (var dlg = new FolderBrowserDialog { SelectedPath = motor.Carpeta ?? "" })
+                if (dlg.ShowDialog(this) == DialogResult.OK)
+                {
+                    motor.Carpeta = dlg.SelectedPath;
+                    Correr(false, false);
+                }
+        }
+
+        // --- jugar ---
+
+        private void Jugar()
+        {
+            jugando = true;
+            principal.Enabled = false;
+            detalle.Text = "Checking your account...";
+            string carpetaJuego = motor.Carpeta;
+            string exe = motor.Man != null ? motor.Man.Ejecutable : Programa.EXE_JUEGO;
+            EnFondo(() =>
+            {
+                string r = Permiso.Pedir();
+                if (r != "ok") return r;
+                Presencia.Carga.Rotar(carpetaJuego);
+                string ruta = Path.Combine(carpetaJuego, exe.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
+                try { Process.Start(new ProcessStartInfo(ruta) { WorkingDirectory = Path.GetDirectoryName(ruta), UseShellExecute = false }); }
+                catch (Exception ex) { Programa.Log("Juego: " + ex.Message); return "error: " + ex.Message; }
+                Presencia.Lanzar(carpetaJuego);
+                return r;
+            }, TrasPermiso);
+        }
+
+        private void TrasPermiso(string r)
+        {
+            jugando = false;
+            if (r == "ok") { Close(); return; }
+            if (r == "update") { detalle.Text = ""; Correr(false, false); return; }
+            if (r == "login") detalle.Text = "Log in to play.";
+            else if (r == "sincuenta") detalle.Text = "Your account has no game account yet. Create one on dratevio.us.";
+            else if (r == "banned") detalle.Text = "This account is banned.";
+            else detalle.Text = "Couldn't start the game: " + Formato.Corto(r);
+        }
+
+        // --- novedades, escaparate y estado del servidor ---
+
+        internal static string Noticias(Manifiesto m)
+        {
+            var sb = new StringBuilder();
+            foreach (Registro r in m.Registro)
+            {
+                sb.Append("v").Append(r.Cliente).Append(" · ").Append(r.Fecha);
+                if (r.Launcher != null) sb.Append(" · launcher ").Append(r.Launcher);
+                if (r.Servidor) sb.Append(" · server");
+                if (r.Archivos > 0) sb.Append(" · ").Append(Formato.Archivos(r.Archivos));
+                sb.Append("\r\n");
+                foreach (string[] c in r.Cambios)
+                    sb.Append("[").Append(c[0]).Append("] ").Append(c[1].Length > 0 ? c[1] + ": " : "").Append(c[2]).Append("\r\n");
+                sb.Append("\r\n");
+            }
+            return sb.ToString();
+        }
+
+        private void CargarEscaparate(Escaparate esc)
+        {
+            EnFondo(() => new[] { Imagen(esc.ImgHash, esc.ImgUrl), Imagen(esc.FondoHash, esc.FondoUrl) }, imgs =>
+            {
+                escaparate.Visible = esc.Titulo != null;
+                escEtiqueta.Text = esc.Etiqueta;
+                escTitulo.Text = esc.Titulo;
+                escTexto.Text = esc.Texto;
+                escImagen.Image = imgs[0];
+                urlEscaparate = esc.Url;
+                BackgroundImage = imgs[1];
+            });
+        }
+
+        // Una imagen del escaparate: solo se usa si su SHA-256 es el del manifiesto, y se
+        // guarda por hash para no bajarla otra vez.
+        internal static Image Imagen(string hash, string url)
+        {
+            if (hash == null) return null;
+            try
+            {
+                string f = Path.Combine(Programa.DirDatos, "img-" + hash);
+                byte[] b = File.Exists(f) ? File.ReadAllBytes(f) : null;
+                if (b == null || Sha(b) != hash)
+                {
+                    b = Http.Bytes(url);
+                    if (Sha(b) != hash) { Programa.Log("Escaparate: imagen con hash distinto"); return null; }
+                    File.WriteAllBytes(f, b);
+                }
+                return Image.FromStream(new MemoryStream(b));
+            }
+            catch (Exception ex) { Programa.Log("Escaparate: " + ex.Message); return null; }
+        }
+
+        private static string Sha(byte[] b)
+        {
+            using (SHA256 s = SHA256.Create()) return Hashes.Hex(s.ComputeHash(b));
+        }
+
+        internal static EstadoServidor LeerEstado()
+        {
+            var r = new EstadoServidor();
+            try
+            {
+                var s = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                    Http.Texto("https://dratevio.us/api/server-status"));
+                r.Online = s.ContainsKey("online") && true.Equals(s["online"]);
+                r.Abierto = !s.ContainsKey("open") || !false.Equals(s["open"]);
+                if (s.ContainsKey("players") && s["players"] != null) r.Jugadores = Convert.ToInt32(s["players"], CultureInfo.InvariantCulture);
+                r.Apertura = Fecha(s, "opening");
+                var ep = s.ContainsKey("epics") ? s["epics"] as Dictionary<string, object> : null;
+                if (ep != null)
+                {
+                    r.EpicosVivos = ep.ContainsKey("alive") ? Convert.ToInt32(ep["alive"], CultureInfo.InvariantCulture) : 0;
+                    r.EpicosTotal = ep.ContainsKey("total") ? Convert.ToInt32(ep["total"], CultureInfo.InvariantCulture) : 0;
+                    r.EpicosNombres = ep.ContainsKey("names") ? Convert.ToString(ep["names"]) : null;
+                }
+                var si = s.ContainsKey("siege") ? s["siege"] as Dictionary<string, object> : null;
+                if (si != null)
+                {
+                    r.AsedioCastillo = si.ContainsKey("castle") ? Convert.ToString(si["castle"]) : null;
+                    r.AsedioDueno = si.ContainsKey("owner") ? Convert.ToString(si["owner"]) : null;
+                    r.Asedio = Fecha(si, "date");
+                }
+                r.Cargado = true;
+            }
+            catch (Exception ex) { Programa.Log("Estado del servidor: " + ex.Message); }
+            return r;
+        }
+
+        private static DateTime? Fecha(Dictionary<string, object> d, string clave)
+        {
+            DateTime t;
+            if (d.ContainsKey(clave) && d[clave] is string && DateTime.TryParse((string)d[clave], CultureInfo.InvariantCulture,
+                    DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out t))
+                return t;
+            return null;
+        }
+
+        internal static string Estado(EstadoServidor s)
+        {
+            if (!s.Cargado) return "";
+            var l = new List<string>();
+            l.Add(s.Online ? "Online · " + (s.Jugadores ?? 0) + " players" : "Offline");
+            if (!s.Abierto && s.Apertura.HasValue) l.Add("Opens " + Hora(s.Apertura.Value));
+            if (s.EpicosTotal > 0)
+                l.Add("Epic bosses alive: " + s.EpicosVivos + "/" + s.EpicosTotal
+                    + (string.IsNullOrEmpty(s.EpicosNombres) ? "" : " (" + s.EpicosNombres + ")"));
+            if (s.AsedioCastillo != null)
+                l.Add("Next siege: " + s.AsedioCastillo + (string.IsNullOrEmpty(s.AsedioDueno) ? "" : " (" + s.AsedioDueno + ")")
+                    + (s.Asedio.HasValue ? " " + Hora(s.Asedio.Value) : ""));
+            return string.Join("\r\n", l.ToArray());
+        }
+
+        private static string Hora(DateTime utc)
+        {
+            return utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+        }
+
+        // --- utilidades ---
+
+        // Abre una pagina web en el navegador, como hace Presencia.
+        private static void Abrir(string url)
+        {
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch (Exception ex) { Programa.Log("Abrir " + url + ": " + ex.Message); }
+        }
+
+        // Corre trabajo de red fuera del hilo de la interfaz y vuelve con BeginInvoke.
+        private void EnFondo<T>(Func<T> trabajo, Action<T> luego)
+        {
+            new System.Threading.Thread(() =>
+            {
+                T r = trabajo();
+                try { if (!IsDisposed) BeginInvoke((MethodInvoker)delegate { if (!IsDisposed) luego(r); }); }
+                catch (InvalidOperationException) { }
+            }) { IsBackground = true }.Start();
+        }
+    }
+}
