@@ -485,7 +485,7 @@ namespace DrateVio
 
         // --- novedades, escaparate y estado del servidor ---
 
-        internal static string Noticias(Manifiesto m)
+        private static string Noticias(Manifiesto m)
         {
             var sb = new StringBuilder();
             foreach (Registro r in m.Registro)
@@ -518,7 +518,7 @@ namespace DrateVio
 
         // Una imagen del escaparate: solo se usa si su SHA-256 es el del manifiesto, y se
         // guarda por hash para no bajarla otra vez.
-        internal static Image Imagen(string hash, string url)
+        private static Image Imagen(string hash, string url)
         {
             if (hash == null) return null;
             try
@@ -541,7 +541,7 @@ namespace DrateVio
             using (SHA256 s = SHA256.Create()) return Hashes.Hex(s.ComputeHash(b));
         }
 
-        internal static EstadoServidor LeerEstado()
+        private static EstadoServidor LeerEstado()
         {
             var r = new EstadoServidor();
             try
@@ -581,7 +581,7 @@ namespace DrateVio
             return null;
         }
 
-        internal static string Estado(EstadoServidor s)
+        private static string Estado(EstadoServidor s)
         {
             if (!s.Cargado) return "";
             var l = new List<string>();
