@@ -349,6 +349,7 @@ namespace DrateVio
             // including copies.
             foreach (Entrada e in unicos) TotalBytes += e.TamDescarga;
             TotalArch = pendientes.Count; HechoArch = 0; HechoBytes = 0;
+            ultimoBytes = velocidad = 0; ultimoMomento = DateTime.UtcNow;
             Poner(Instalando ? "Downloading DrateVio..." : "Updating " + Formato.Archivos(pendientes.Count) + "...", "");
 
             var cola = new Queue<Entrada>(unicos);

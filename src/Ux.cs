@@ -371,10 +371,11 @@ namespace DrateVio
                         if (pipe == null) pipe = Conectar();
                         if (pipe != null)
                         {
-                            string msg = Actividad(unix, jugadores, discord);
-                            if (msg != ultimo || (DateTime.UtcNow - ultimoEnvio).TotalSeconds > 60)
+                            // Se compara lo que muestra la presencia: el nonce cambia en cada mensaje.
+                            string msg = Actividad(unix, jugadores, discord), visto = jugadores + "\n" + discord;
+                            if (visto != ultimo || (DateTime.UtcNow - ultimoEnvio).TotalSeconds > 60)
                             {
-                                try { Enviar(pipe, 1, msg); Leer(pipe); ultimo = msg; ultimoEnvio = DateTime.UtcNow; }
+                                try { Enviar(pipe, 1, msg); Leer(pipe); ultimo = visto; ultimoEnvio = DateTime.UtcNow; }
                                 catch (Exception ex)
                                 {
                                     // After any send or read failure the pipe is dropped and

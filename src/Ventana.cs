@@ -141,8 +141,8 @@ namespace DrateVio
                 long hecho = System.Threading.Interlocked.Read(ref motor.HechoBytes), total = motor.TotalBytes;
                 long vel = motor.Velocidad();
                 valor = total > 0 ? (double)hecho / total : 0;
-                d = Formato.Bytes(hecho) + " of " + Formato.Bytes(total) + " · " + Formato.Bytes(vel) + "/s"
-                    + (vel > 0 ? " · " + Formato.Tiempo((total - hecho) / vel) : "");
+                d = Formato.Bytes(hecho) + " of " + Formato.Bytes(total)
+                    + (vel > 0 ? " · " + Formato.Bytes(vel) + "/s · " + Formato.Tiempo((total - hecho) / vel) : "");
                 tarea = motor.Pausado ? 8 : 2;
             }
             else if (f == Fase.Revisando)
@@ -585,7 +585,7 @@ namespace DrateVio
         {
             if (!s.Cargado) return "";
             var l = new List<string>();
-            l.Add(s.Online ? "Online · " + (s.Jugadores ?? 0) + " players" : "Offline");
+            l.Add(s.Online ? "Online · " + (s.Jugadores == 1 ? "1 player" : (s.Jugadores ?? 0) + " players") : "Offline");
             if (!s.Abierto && s.Apertura.HasValue) l.Add("Opens " + Hora(s.Apertura.Value));
             if (s.EpicosTotal > 0)
                 l.Add("Epic bosses alive: " + s.EpicosVivos + "/" + s.EpicosTotal

@@ -120,6 +120,12 @@ namespace DrateVio.Tests
                 Assert.Contains(pendientes, e => e.TamZ == 0);
                 Assert.Empty(Descargar(m, pendientes, cache));
                 cache.Guardar();
+                // Una descarga nueva empieza su velocidad de cero, sin restar los bytes de la anterior.
+                Thread.Sleep(600);
+                Assert.True(m.Velocidad() > 0);
+                Assert.Empty(Descargar(m, new List<Entrada>(), cache));
+                Thread.Sleep(600);
+                Assert.Equal(0, m.Velocidad());
 
                 Assert.Single(Directory.GetFiles(Programa.DirDatos, "cache-*.txt"));
                 var otra = new Cache(carpeta);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -38,6 +39,9 @@ namespace DrateVio.Tests
                         Assert.True(DateTime.UtcNow < fin, "sin latido o sin presencia: " + discord);
                         Thread.Sleep(500);
                     }
+                    // La misma presencia no se manda otra vez en cada vuelta de 4 s.
+                    Thread.Sleep(9000);
+                    lock (discord) Assert.Single(Regex.Matches(discord.ToString(), "SET_ACTIVITY"));
                     juego.Kill();
                     Assert.True(acompanante.WaitForExit(70000), "el acompanante siguio tras cerrar el juego");
                     d.Kill();

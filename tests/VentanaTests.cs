@@ -50,7 +50,9 @@ namespace DrateVio.Tests
                 "'archivos':3,'cambios':[['fix','login','Two-factor codes']]}],'escaparate':{'destacado':{'etiqueta':'NEW'," +
                 "'titulo':'Winter event','texto':'Snow','url':'https://dratevio.us/event','imagen':'tarjeta.png'}," +
                 "'fondo':{'imagen':'fondo.png'}}}").Replace('\'', '"'));
-            using (new Servidor(null, "--extra", "\"" + extra + "\""))
+            using (var s = new Servidor(null, "--extra", "\"" + extra + "\""))
+            {
+                s.Escribir("puentes.json", "{'uno':" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + "}");
                 EnVentana(Comun.Temporal(), v =>
                 {
                     Motor m = (Motor)Campo(v, "motor");
@@ -61,8 +63,9 @@ namespace DrateVio.Tests
                     Assert.Contains("v42 · 2026-12-01 · launcher 1.5.8 · 3 files\r\n[fix] login: Two-factor codes", ((TextBox)Campo(v, "noticias")).Text);
                     Assert.Equal("Winter event", ((Label)Campo(v, "escTitulo")).Text);
                     Assert.True(File.Exists(Path.Combine(Programa.DirDatos, "img-" + m.Man.Escaparate.ImgHash)));
-                    Assert.StartsWith("Online · 0 players\r\nEpic bosses alive: 3/5", ((Label)Campo(v, "estado")).Text);
+                    Assert.StartsWith("Online · 1 player\r\nEpic bosses alive: 3/5", ((Label)Campo(v, "estado")).Text);
                 });
+            }
         }
 
         // Alta con un correo malo (error en su campo), alta buena, salir, entrar con 2FA y
