@@ -372,10 +372,10 @@ namespace DrateVio
                         if (pipe != null)
                         {
                             // Se compara lo que muestra la presencia: el nonce cambia en cada mensaje.
-                            string msg = Actividad(unix, jugadores, discord), visto = jugadores + "\n" + discord;
+                            string visto = jugadores + "\n" + discord;
                             if (visto != ultimo || (DateTime.UtcNow - ultimoEnvio).TotalSeconds > 60)
                             {
-                                try { Enviar(pipe, 1, msg); Leer(pipe); ultimo = visto; ultimoEnvio = DateTime.UtcNow; }
+                                try { Enviar(pipe, 1, Actividad(unix, jugadores, discord)); Leer(pipe); ultimo = visto; ultimoEnvio = DateTime.UtcNow; }
                                 catch (Exception ex)
                                 {
                                     // After any send or read failure the pipe is dropped and
