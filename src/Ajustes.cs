@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace DrateVio {
     // Preferencias del jugador entre ejecuciones, en un .ini plano de clave=valor.
@@ -24,7 +25,10 @@ namespace DrateVio {
 
         public static void Guardar(string clave, string valor) {
             try {
-                File.WriteAllText(Ruta, clave + "=" + valor + Environment.NewLine);
+                // Only this key's line is replaced; the other keys in the file are kept.
+                string[] viejas = File.Exists(Ruta) ? File.ReadAllLines(Ruta) : new string[0];
+                File.WriteAllLines(Ruta, viejas.Where(l => !l.StartsWith(clave + "=", StringComparison.Ordinal))
+                                               .Concat(new[] { clave + "=" + valor }));
             } catch {}
         }
     }

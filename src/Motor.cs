@@ -657,7 +657,9 @@ namespace DrateVio
             {
                 // The folder and the install flag are passed so the elevated instance resumes the
                 // same job.
-                string args = "--elevado --carpeta \"" + Carpeta + "\"" + (instalar ? " --instalar" : "");
+                // A trailing backslash (a drive root such as C:\) is doubled so it doesn't escape the
+                // closing quote.
+                string args = "--elevado --carpeta \"" + (Carpeta.EndsWith("\\") ? Carpeta + "\\" : Carpeta) + "\"" + (instalar ? " --instalar" : "");
                 Process.Start(new ProcessStartInfo(Application.ExecutablePath, args) { UseShellExecute = true, Verb = "runas" });
                 Fase = Fase.Reiniciando;
             }

@@ -655,10 +655,13 @@ namespace DrateVio
             catch (WebException e)
             {
                 // El servidor contesta 401 cuando el token ya no es valido: no es un error del puente.
-                resp = e.Response as HttpWebResponse;
-                // Other HTTP or network errors propagate to the caller, which logs them.
-                if (resp != null && resp.StatusCode == HttpStatusCode.Unauthorized) return null;
-                throw;
+                // The error response is closed either way, so it doesn't hold the connection.
+                using (resp = e.Response as HttpWebResponse)
+                {
+                    // Other HTTP or network errors propagate to the caller, which logs them.
+                    if (resp != null && resp.StatusCode == HttpStatusCode.Unauthorized) return null;
+                    throw;
+                }
             }
             using (resp) using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 return new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(sr.ReadToEnd());

@@ -128,6 +128,11 @@ namespace DrateVio.Tests
             Comun.Preparar();
             Ajustes.Guardar("ruta", "a=b");
             Assert.Equal("a=b", Ajustes.Leer("ruta"));
+            // Saving another key, or the same one again, keeps the rest of the file.
+            Ajustes.Guardar("carpeta", "c");
+            Ajustes.Guardar("carpeta", "d");
+            Assert.Equal("a=b", Ajustes.Leer("ruta"));
+            Assert.Equal("d", Ajustes.Leer("carpeta"));
         }
 
         [Fact]
