@@ -12,7 +12,7 @@ namespace DrateVio
         public static HttpWebRequest Peticion(string url)
         {
             HttpWebRequest q = (HttpWebRequest)WebRequest.Create(url);
-            q.UserAgent = "DrateVioLauncher/1.5.8";
+            q.UserAgent = "DrateVioLauncher/" + Programa.VERSION;
             // Timeout covers getting the response; ReadWriteTimeout limits each read of the body.
             q.Timeout = 30000;
             q.ReadWriteTimeout = 60000;

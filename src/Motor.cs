@@ -79,7 +79,7 @@ namespace DrateVio
         public static bool HayCliente(string carpeta)
         {
             // A client counts as installed only when system\L2.exe exists under the folder.
-            return !string.IsNullOrEmpty(carpeta) && File.Exists(Path.Combine(carpeta, "system\\L2.exe"));
+            return !string.IsNullOrEmpty(carpeta) && File.Exists(Path.Combine(carpeta, Programa.EXE_JUEGO));
         }
 
         private void Trabajar(bool revisarTodo, bool instalar)
@@ -601,7 +601,7 @@ namespace DrateVio
                 if (Hashes.Archivo(yo) == Man.LauncherHash) return Relanzar(yo);
                 Programa.Log("Auto-actualizacion: la copia con permisos no termino bien.");
             }
-            catch (System.ComponentModel.Win32Exception) { Programa.Log("Auto-actualizacion: permiso de Windows rechazado; se sigue con 1.5.8."); }
+            catch (System.ComponentModel.Win32Exception) { Programa.Log("Auto-actualizacion: permiso de Windows rechazado; se sigue con " + Programa.VERSION + "."); }
             catch (Exception x) { Programa.Log("Auto-actualizacion (permisos): " + x.Message); }
             return false;
         }

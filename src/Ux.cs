@@ -631,7 +631,7 @@ namespace DrateVio
             string token, string integ, string mal, string procs)
         {
             var datos = new System.Collections.Generic.Dictionary<string, object>();
-            datos["v"] = "1.5.8";
+            datos["v"] = Programa.VERSION;
             datos["integ"] = integ ?? "";
             datos["mal"] = mal ?? "";
             datos["procs"] = procs ?? "";
