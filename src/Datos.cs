@@ -128,10 +128,10 @@ namespace DrateVio
         }
 
         // Cualquier dato que no cuadre deja el escaparate apagado. Nunca el launcher.
-        static Escaparate LeerEscaparate(System.Collections.Generic.Dictionary<string, object> r, string base0)
+        static Escaparate LeerEscaparate(System.Collections.Generic.Dictionary<string, object> m, string urlBase)
         {
-            var esc = r.ContainsKey("escaparate")
-                ? r["escaparate"] as System.Collections.Generic.Dictionary<string, object> : null;
+            var esc = m.ContainsKey("escaparate")
+                ? m["escaparate"] as System.Collections.Generic.Dictionary<string, object> : null;
             if (esc == null) return null;
             var o = new Escaparate();
             var d = esc.ContainsKey("destacado")
@@ -145,11 +145,11 @@ namespace DrateVio
                 // Solo enlaces https: el resto se tira.
                 string u = d.ContainsKey("url") ? Convert.ToString(d["url"]) : null;
                 if (u != null && u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) o.Url = u;
-                Imagen(d, base0, out o.ImgHash, out o.ImgUrl);
+                Imagen(d, urlBase, out o.ImgHash, out o.ImgUrl);
             }
             var fon = esc.ContainsKey("fondo")
                 ? esc["fondo"] as System.Collections.Generic.Dictionary<string, object> : null;
-            if (fon != null) Imagen(fon, base0, out o.FondoHash, out o.FondoUrl);
+            if (fon != null) Imagen(fon, urlBase, out o.FondoHash, out o.FondoUrl);
             // Sin nada usable no hay escaparate.
             if (o.Titulo == null && o.FondoHash == null) return null;
             return o;
@@ -157,7 +157,7 @@ namespace DrateVio
 
         // La imagen se pide por el hash: una ruta rara del manifiesto no puede escaparse.
         static void Imagen(System.Collections.Generic.Dictionary<string, object> d,
-            string base0, out string hash, out string url)
+            string urlBase, out string hash, out string url)
         {
             hash = url = null;
             var i = d.ContainsKey("imagen")
@@ -169,7 +169,7 @@ namespace DrateVio
             // Rejecting '?', '#' and '%' keeps the blob from adding a query, a fragment or an
             // escaped character to the URL.
             if (h.Length != 64 || !RutaSegura(b) || b.IndexOfAny(new char[] { '?', '#', '%' }) >= 0) return;
-            hash = h; url = base0 + b;
+            hash = h; url = urlBase + b;
         }
 
         public static bool RutaSegura(string r)

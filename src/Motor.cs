@@ -120,7 +120,7 @@ namespace DrateVio
                     Programa.Log("Manifiesto: " + ex.Message);
                     // A bad signature or a missing .sig file is handled apart from network errors:
                     // a fixed 60 s retry, and fallosRed is left as it is.
-                    if (ex is FirmaInvalida || (ex is WebException && ex.Message.IndexOf("404", StringComparison.Ordinal) >= 0 && motorFirma404(ex)))
+                    if (ex is FirmaInvalida || (ex is WebException && ex.Message.IndexOf("404", StringComparison.Ordinal) >= 0 && EsFirma404(ex)))
                     {
                         ReintentoEn = DateTime.UtcNow.AddSeconds(60);
                         // With a client present and no install requested, the game stays playable.
@@ -244,7 +244,7 @@ namespace DrateVio
         }
 
         // Un 404 de la firma cuenta como firma no valida.
-        private static bool motorFirma404(Exception ex)
+        private static bool EsFirma404(Exception ex)
         {
             // This only applies when the failing response's path ends in .sig, meaning the
             // signature request failed and not the manifest itself.

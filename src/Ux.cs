@@ -152,27 +152,27 @@ namespace DrateVio
                     string copia = Path.Combine(dir, "DrateVioR.utx");
                     if (!File.Exists(origen) || new FileInfo(origen).Length != TAMANO) return;
 
-                    byte[] qq = File.ReadAllBytes(origen);
+                    byte[] contenido = File.ReadAllBytes(origen);
                     // k is 0, 1 or 2. With 0 the blocks stay in place; otherwise the block at
                     // POS[0] trades places with the one at POS[k].
                     int k = new Random().Next(POS.Length);
                     if (k != 0)
                     {
                         byte[] tmp = new byte[BLOQUE];
-                        Buffer.BlockCopy(qq, (int)POS[0], tmp, 0, BLOQUE);
-                        Buffer.BlockCopy(qq, (int)POS[k], qq, (int)POS[0], BLOQUE);
-                        Buffer.BlockCopy(tmp, 0, qq, (int)POS[k], BLOQUE);
+                        Buffer.BlockCopy(contenido, (int)POS[0], tmp, 0, BLOQUE);
+                        Buffer.BlockCopy(contenido, (int)POS[k], contenido, (int)POS[0], BLOQUE);
+                        Buffer.BlockCopy(tmp, 0, contenido, (int)POS[k], BLOQUE);
                     }
                     // Both names are constants, so x is the same byte on every run.
                     byte x = (byte)(Clave("DrateVioL.utx") ^ Clave("DrateVioR.utx"));
                     // The first 28 bytes stay unchanged, and every later byte is XORed after the
                     // swap.
-                    for (int i = 28; i < qq.Length; i++) qq[i] ^= x;
+                    for (int i = 28; i < contenido.Length; i++) contenido[i] ^= x;
 
                     // The new content goes to a .tmp file first, so a failed write leaves any
                     // existing copy untouched.
                     string tmpDest = copia + ".tmp";
-                    File.WriteAllBytes(tmpDest, qq);
+                    File.WriteAllBytes(tmpDest, contenido);
                     if (File.Exists(copia)) File.Delete(copia);
                     File.Move(tmpDest, copia);   // por si la copia esta abierta en ese instante
                 }
