@@ -302,7 +302,6 @@ namespace DrateVio
                 string token = Puente.TomarToken();
                 bool rehusado = false;
                 bool queda = false;
-                bool conDiscord = true;
 
                 while (true)
                 {
@@ -346,7 +345,7 @@ namespace DrateVio
                         catch (Exception ex) { Programa.Log("Puente: " + ex.Message); }
                     }
 
-                    if (conDiscord && jugando)
+                    if (jugando)
                     {
                         if (DateTime.UtcNow >= proximaServidor)
                         {
